@@ -1,0 +1,25 @@
+/*
+ * Defines two attribute types in their framework namespaces, internal to this assembly.
+ * RefSafetyRulesAttribute applies only to modules and keeps the version number given to its
+ * constructor.
+ */
+namespace Microsoft.CodeAnalysis
+{
+    internal sealed class EmbeddedAttribute : System.Attribute
+    {
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [System.AttributeUsage(System.AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+    internal sealed class RefSafetyRulesAttribute : System.Attribute
+    {
+        public readonly int Version;
+
+        public RefSafetyRulesAttribute(int version)
+        {
+            Version = version;
+        }
+    }
+}
