@@ -1,7 +1,8 @@
 /*
  * Stand-in for BepInEx's configuration, with only the members that BlacksmithProbe calls. The file
  * is plain text: [Section] headers, each key's description as a "#" comment line above its
- * "Key = Value" line. Bind reads the key's value, or writes the default where the key is absent.
+ * "Key = Value" line. It is read once; Bind reads the key's value, or adds the default where the
+ * key is absent and writes the file.
  */
 using System;
 using System.Collections.Generic;
@@ -14,10 +15,12 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly string path;
+        private readonly List<string> lines;
 
         public ConfigFile(string path)
         {
             this.path = path;
+            lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -27,7 +30,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
             var start = lines.FindIndex(l => l.Trim() == "[" + section + "]");
             if (start < 0)
             {
